@@ -122,6 +122,7 @@ namespace LANNOLIX.AssetBundleSystem
 
             RemoteContentFolder = manifestURL.Substring(0, manifestURL.LastIndexOf("/") + 1);
 
+            yield return LoadLocalManifest();
             yield return LoadRemoteManifest();
         }
 
@@ -132,7 +133,6 @@ namespace LANNOLIX.AssetBundleSystem
         void GenerateLocalManifestUrl()
         {
             localManifestUrl = "file:///" + Application.streamingAssetsPath + "/AssetBundles/Final/";
-            localManifestUrl += "manifest.bundle";
         }
 
         /// <summary>
@@ -150,10 +150,7 @@ namespace LANNOLIX.AssetBundleSystem
             RestWorkerBase worker = new AssetBundleRestWorker(info, "",
                 ParamCommand.Obtain<AssetBundleManager, RestWorkerBase>(this, (self, w) =>
             {
-                if (self.onMonitorFullCallback != null)
-                {
-                    self.ParseLocalAssetManifest(w);
-                }
+                self.ParseLocalAssetManifest(w);
             }));
             yield return assetBundleRestHandler.QueueWorker(worker);
 
@@ -736,6 +733,7 @@ namespace LANNOLIX.AssetBundleSystem
                             }));
 
                         yield return dependentLoad;
+                        pendingDependencies.Remove(dependency);
                         loadedDependencies++;
                     }
                 }
@@ -794,12 +792,12 @@ namespace LANNOLIX.AssetBundleSystem
 
         #region Local Asset Bundles
         /// <summary>
-        /// Loads an asset bundle through the regular bundle loading path.
+        /// Loads an asset bundle from the streaming assets folder, or from locationOverride when given.
         ///</summary>
         public IEnumerator Testing_LoadStreamingAssetBundle(LoadParams loadParams, string locationOverride = "")
         {
 
-            yield return LoadAssetBundle(loadParams);
+            yield return LoadStreamingAssetBundle(loadParams, locationOverride);
         }
 
         bool DoesStreamingAssetExist(LoadParams loadParams, string locationOverride)
@@ -1477,7 +1475,18 @@ namespace LANNOLIX.AssetBundleSystem
             public string resourcesPath;
             public T asset; //single asset collection
             public List<T> typeAssetArray; //type asset collection
+            public string instancKey;
+            public int priority;
+            public bool keepAlive;
+            public int timeoutInSeconds;
+            public IRestWorkerProvider<AssetBundle> bundleDataProvider;
+            public IParamCommand<AssetRequest<T>, AssetRequestFailedReason, string> onRequestFailed;
+        }
 
+        public enum AssetRequestFailedReason
+        {
+            AssetBundleProviderError,
+            NoAssetFoundInAssetBundle
         }
         #endregion
         #endregion

@@ -130,6 +130,7 @@ namespace LANNOLIX.AssetBundleSystem
                             timeoutInSeconds = loadParams.timeoutInSeconds,
                             workerProvider = loadParams.workerProvider
                         });
+                        pendingDependencies.Remove(dependentBundleName);
                     }
                 }
             }
@@ -225,8 +226,7 @@ namespace LANNOLIX.AssetBundleSystem
 
         /// <summary>
         /// The key is removed first. Unless forceUnload is set, any remaining key keeps the bundle
-        /// loaded. Key lookup uses the raw name, but the loaded-bundle lookup uses the converted
-        /// name.
+        /// loaded. Both lookups use the converted name.
         /// </summary>
         public void UnloadAssetBundle(
             string bundleName,
@@ -239,14 +239,14 @@ namespace LANNOLIX.AssetBundleSystem
             {
                 return;
             }
+            bundleName = bundleNameConverter.Convert(bundleName, availableBundles);
+
             RemoveBundleKey(bundleName, bundleKey);
 
             if (!forceUnload && loadedBundleKeys.ContainsKey(bundleName))
             {
                 return;
             }
-
-            bundleName = bundleNameConverter.Convert(bundleName, availableBundles);
 
             logger?.Log(AssetBundleLoggerTag, "Unloading AssetBundle " + bundleName);
             AssetBundleObject bundleObject;
@@ -382,7 +382,7 @@ namespace LANNOLIX.AssetBundleSystem
         {
             //Load Asset bundle
             string bundleName = bundleNameConverter.Convert(assetRequest.bundleName, availableBundles);
-            string assetName = assetRequest.assetPath;
+            string assetName = assetRequest.assetName;
             string bundleKey = assetRequest.instancKey;
             int priority = assetRequest.priority;
             bool keepAlive = assetRequest.keepAlive;
@@ -391,22 +391,21 @@ namespace LANNOLIX.AssetBundleSystem
             AssetBundle assetBundle = null;
             try
             {
-                // If the name is already pending, the bundle is not awaited. GetLoadedAssetBundle
-                // can then return null, and the request is reported as a failure.
+                // A load already under way for this name is waited for by LoadAssetBundleAsync.
                 if (!pendingDependencies.Contains(bundleName))
                 {
                     pendingDependencies.Add(bundleName);
-                    var loadRequestParams = new AssetBundleManager.LoadParams()
-                    {
-                        bundleName = bundleName,
-                        bundleKey = bundleKey,
-                        keepAlive = keepAlive,
-                        priority = priority,
-                        timeoutInSeconds = timeout,
-                        workerProvider = assetRequest.bundleDataProvider
-                    };
-                    await LoadAssetBundleAsync(loadRequestParams);
                 }
+                var loadRequestParams = new AssetBundleManager.LoadParams()
+                {
+                    bundleName = bundleName,
+                    bundleKey = bundleKey,
+                    keepAlive = keepAlive,
+                    priority = priority,
+                    timeoutInSeconds = timeout,
+                    workerProvider = assetRequest.bundleDataProvider
+                };
+                await LoadAssetBundleAsync(loadRequestParams);
                 assetBundle = GetLoadedAssetBundle(bundleName);
             }
             catch (Exception ex)

@@ -25,11 +25,7 @@ namespace LANNOLIX.AssetBundleSystem
             public string[] dependencies;
             [NonSerialized]
             public string variant;
-            /// <summary>
-            /// readonly, so it can only be set by the constructor. A deserialized entry reports 0.
-            /// </summary>
-            [NonSerialized]
-            public readonly uint size;
+            public uint size;
             [NonSerialized]
             public DateTime releaseDate = DateTime.MinValue;
 
@@ -175,9 +171,7 @@ namespace LANNOLIX.AssetBundleSystem
         }
     }
 
-    /// <summary>
-    /// Carries no [Serializable], so JsonUtility leaves the "dates" field out of the output.
-    /// </summary>
+    [Serializable]
     public class AssetReleaseDateRange
     {
         public string from;
