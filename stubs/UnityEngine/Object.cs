@@ -116,15 +116,16 @@ namespace UnityEngine
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
             Coroutine coroutine = new Coroutine(owner, routine);
-            coroutine.Step();
             running.Add(coroutine);
             if (frameLoopRunning)
             {
+                coroutine.Step();
                 return coroutine;
             }
             frameLoopRunning = true;
             try
             {
+                coroutine.Step();
                 while (!coroutine.finished)
                 {
                     Thread.Sleep(1);
