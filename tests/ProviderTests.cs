@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using UnityEngine;
+using Interfaces.RestWorkers;
+using LANNOLIX.AssetBundleSystem;
+using LANNOLIX.Commands;
+using LANNOLIX.NetworkSystem;
+using Xunit;
+using static Tests.BundleFolder;
+using Reason = LANNOLIX.AssetBundleSystem.AssetBundleManager.AssetRequestFailedReason;
+
+namespace Tests
+{
+    public class ProviderTests : IDisposable
+    {
+        readonly BundleFolder folder = new BundleFolder();
+        readonly AssetBundleProvider provider;
+        readonly List<(Reason reason, string details)> failures = new List<(Reason, string)>();
+
+        public ProviderTests()
+        {
+            Write(folder.File("base.bundle"), ("shared.txt", "shared"));
+            Write(folder.File("level.bundle"), ("intro.txt", "intro"));
+            Write(folder.File("solo.bundle"), ("solo.txt", "solo"));
+            Dictionary<string, AssetBundleObject> available = new[] { Entry("base.bundle", HashA), Entry("level.bundle", HashA, "base.bundle"), Entry("solo.bundle", HashB) }
+                .ToDictionary(entry => entry.assetName, entry => new AssetBundleObject(folder.Url, entry));
+            provider = new AssetBundleProvider(available, new LowerCase(), new RestHandler(2), null);
+        }
+
+        public void Dispose()
+        {
+            folder.Dispose();
+        }
+
+        class LowerCase : IAssetBundleNameConverter
+        {
+            public string Convert(string bundleName, Dictionary<string, AssetBundleObject> availableBundles)
+            {
+                return bundleName.ToLowerInvariant();
+            }
+        }
+
+        /// <summary>
+        /// Gives the bundle files, read in the background, in the order the workers ask for data;
+        /// past them, fails.
+        /// </summary>
+        class Files : IDataProvider<AssetBundle>
+        {
+            readonly Queue<string> files;
+            public int calls;
+
+            public Files(params string[] files)
+            {
+                this.files = new Queue<string>(files);
+            }
+
+            public Task<AssetBundle> GetDataAsync(CancellationToken cancellationToken)
+            {
+                calls++;
+                string file = files.Count == 0 ? null : files.Dequeue();
+                return file == null ? Task.FromException<AssetBundle>(new IOException("no bundle file")) : Task.Run(() => AssetBundle.LoadFromFile(file));
+            }
+        }
+
+        class Never : IDataProvider<AssetBundle>
+        {
+            public Task<AssetBundle> GetDataAsync(CancellationToken cancellationToken)
+            {
+                return new TaskCompletionSource<AssetBundle>().Task;
+            }
+        }
+
+        AssetBundleManager.AssetRequest<TextAsset> Request(string bundle, string asset, string key, IDataProvider<AssetBundle> data)
+        {
+            return new AssetBundleManager.AssetRequest<TextAsset>
+            {
+                bundleName = bundle,
+                assetName = asset,
+                instancKey = key,
+                bundleDataProvider = new AssetBundleObjectRestWorkerProvider(data),
+                onRequestFailed = ParamCommand.Obtain<List<(Reason, string)>, AssetBundleManager.AssetRequest<TextAsset>, Reason, string>(failures, (list, request, reason, details) => list.Add((reason, details)))
+            };
+        }
+
+        [Fact]
+        public async Task LoadAsset_LoadsTheDependencyFirst_AndGivesTheAsset()
+        {
+            TextAsset intro = await provider.LoadAssetFromAssetBundleAsync(Request("Level.bundle", "intro", "k", new Files(folder.File("base.bundle"), folder.File("level.bundle"))));
+
+            Assert.Equal("intro", intro.text);
+            Assert.True(provider.GetLoadedAssetBundle("base.bundle").Contains("shared"));
+
+            provider.UnloadAssetBundle("level.bundle", "k");
+            provider.UnloadAssetBundle("base.bundle", "k");
+            Assert.False(provider.IsAssetBundleLoaded("base.bundle"));
+            await provider.LoadAssetFromAssetBundleAsync(Request("level.bundle", "intro", "k", new Files(folder.File("base.bundle"), folder.File("level.bundle"))));
+            Assert.True(provider.IsAssetBundleLoaded("base.bundle"));
+            Assert.Empty(failures);
+        }
+
+        [Fact]
+        public async Task LoadAsset_Failures_TellTheirReason_AndGiveNull()
+        {
+            Assert.Null(await provider.LoadAssetFromAssetBundleAsync(Request("other.bundle", "intro", "k", new Files())));
+            Assert.Null(await provider.LoadAssetFromAssetBundleAsync(Request("solo.bundle", "missing", "k", new Files(folder.File("solo.bundle")))));
+            Assert.Null(await provider.LoadAssetFromAssetBundleAsync(Request("base.bundle", "shared", "k", new Files())));
+
+            Assert.Equal(new[] { Reason.AssetBundleProviderError, Reason.NoAssetFoundInAssetBundle, Reason.AssetBundleProviderError }, failures.Select(failure => failure.reason));
+            Assert.Contains("Bundle Name:\nsolo.bundle", failures[1].details);
+            Assert.Contains("no bundle file", failures[2].details);
+        }
+
+        [Fact]
+        public async Task LoadAsset_TwoRequestsAtOnce_ShareOneDownload()
+        {
+            Files files = new Files(folder.File("base.bundle"), folder.File("level.bundle"));
+            TextAsset[] assets = await Task.WhenAll(
+                provider.LoadAssetFromAssetBundleAsync(Request("level.bundle", "intro", "a", files)),
+                provider.LoadAssetFromAssetBundleAsync(Request("level.bundle", "intro", "b", files)));
+
+            Assert.Equal(new[] { "intro", "intro" }, assets.Select(asset => asset.text));
+            Assert.Equal(2, files.calls);
+        }
+
+        [Fact]
+        public async Task Unload_KeepsTheBundleWhileAnotherKeyHoldsIt_AndCancelsADownload()
+        {
+            Files files = new Files(folder.File("solo.bundle"));
+            await provider.LoadAssetFromAssetBundleAsync(Request("solo.bundle", "solo", "a", files));
+            await provider.LoadAssetFromAssetBundleAsync(Request("solo.bundle", "solo", "b", files));
+            List<string> unloaded = new List<string>();
+            provider.GetLoadedAssetBundle("solo.bundle", ParamCommand.Obtain<List<string>, string>(unloaded, (list, name) => list.Add(name)));
+
+            provider.UnloadAssetBundle("SOLO.bundle", "a");
+            Assert.True(provider.IsAssetBundleLoaded("solo.bundle"));
+            provider.UnloadAssetBundle("solo.bundle", "b");
+            Assert.False(provider.IsAssetBundleLoaded("solo.bundle"));
+            Assert.Null(provider.GetLoadedAssetBundle("solo.bundle"));
+            Assert.Equal(new[] { "solo.bundle" }, unloaded);
+
+            Task load = provider.LoadAssetBundleAsync(new AssetBundleManager.LoadParams { bundleName = "base.bundle", bundleKey = "k", workerProvider = new AssetBundleObjectRestWorkerProvider(new Never()) });
+            provider.UnloadAssetBundle("base.bundle", "k");
+            await Task.WhenAny(load);
+            Assert.False(provider.IsAssetBundleLoaded("base.bundle"));
+        }
+    }
+}
