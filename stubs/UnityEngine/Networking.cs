@@ -64,8 +64,6 @@ namespace UnityEngine.Networking
 
         public Result result { get; private set; }
 
-        public string error { get; private set; }
-
         public void SetRequestHeader(string name, string value)
         {
             headers[name] = value;
@@ -125,19 +123,16 @@ namespace UnityEngine.Networking
                 progress = 1f;
                 result = Result.Success;
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                error = e.Message;
                 result = Result.ConnectionError;
             }
             operation.SetDone();
         }
 
-        public void Abort()
-        {
-            abort.Cancel();
-        }
-
+        /// <summary>
+        /// Stops a download still under way.
+        /// </summary>
         public void Dispose()
         {
             abort.Cancel();

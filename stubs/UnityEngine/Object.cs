@@ -63,14 +63,7 @@ namespace UnityEngine
             this.data = data;
         }
 
-        public byte[] bytes => data;
-
         public string text => System.Text.Encoding.UTF8.GetString(data);
-
-        public override string ToString()
-        {
-            return text;
-        }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
