@@ -39,11 +39,16 @@ namespace Tests
             }
         }
 
-        public static void WriteManifest(string file, string assetName, params AssetManifest.ManifestEntry[] entries)
+        public static AssetManifest Manifest(params AssetManifest.ManifestEntry[] entries)
         {
             AssetManifest manifest = new AssetManifest("test", "1.0", "7");
             manifest.assetList.AddRange(entries);
-            Write(file, (assetName + ".json", JsonUtility.ToJson(manifest)));
+            return manifest;
+        }
+
+        public static void WriteManifest(string file, string assetName, params AssetManifest.ManifestEntry[] entries)
+        {
+            Write(file, (assetName + ".json", JsonUtility.ToJson(Manifest(entries))));
         }
 
         public static AssetManifest.ManifestEntry Entry(string name, string hash, params string[] dependencies)

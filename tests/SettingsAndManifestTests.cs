@@ -32,13 +32,6 @@ namespace Tests
             }
         }
 
-        static AssetManifest Manifest(params AssetManifest.ManifestEntry[] entries)
-        {
-            AssetManifest manifest = new AssetManifest("test", "1.0", "7");
-            manifest.assetList.AddRange(entries);
-            return manifest;
-        }
-
         static AssetManifest.ManifestEntry Dated(string name, DateTime releaseDate)
         {
             AssetManifest.ManifestEntry entry = Entry(name, HashA, "base.bundle");
