@@ -1137,18 +1137,18 @@ namespace LANNOLIX.AssetBundleSystem
             {
                 //Especially when using merged assets in asset bundles, nested assets might be stored in resources.
                 loadedAsset = Resources.LoadAll<T>(resourcesPath + assetNameLower);
-                if (loadedAsset == null)
+                if (loadedAsset == null || loadedAsset.Length == 0)
                 {
                     loadedAsset = Resources.LoadAll<T>(resourcesPath + assetName);
                 }
             }
 
-            if (loadedBundles.ContainsKey(bundleName) && loadedBundles[bundleName].GetAssetBundle() != null && settings.loadMethod != AssetBundleSettings.LoadMethod.ResourcesOnly && loadedAsset == null)
+            if (loadedBundles.ContainsKey(bundleName) && loadedBundles[bundleName].GetAssetBundle() != null && settings.loadMethod != AssetBundleSettings.LoadMethod.ResourcesOnly && (loadedAsset == null || loadedAsset.Length == 0))
             {
                 loadedAsset = loadedBundles[bundleName].GetAssetBundle().LoadAssetWithSubAssets<T>(assetNameLower);
             }
 
-            if (settings.loadMethod == AssetBundleSettings.LoadMethod.AssetBundlesThenResources && loadedAsset == null)
+            if (settings.loadMethod == AssetBundleSettings.LoadMethod.AssetBundlesThenResources && (loadedAsset == null || loadedAsset.Length == 0))
             {
                 loadedAsset = Resources.LoadAll<T>(resourcesPath + assetNameLower);
             }
@@ -1179,12 +1179,12 @@ namespace LANNOLIX.AssetBundleSystem
                 loadedAsset = assetsList.Cast<T>().ToArray();
             }
 
-            if (loadedBundles.ContainsKey(bundleName) && loadedBundles[bundleName].GetAssetBundle() != null && settings.loadMethod != AssetBundleSettings.LoadMethod.ResourcesOnly && loadedAsset == null)
+            if (loadedBundles.ContainsKey(bundleName) && loadedBundles[bundleName].GetAssetBundle() != null && settings.loadMethod != AssetBundleSettings.LoadMethod.ResourcesOnly && (loadedAsset == null || loadedAsset.Length == 0))
             {
                 loadedAsset = loadedBundles[bundleName].GetAssetBundle().LoadAllAssets<T>();
             }
 
-            if (settings.loadMethod == AssetBundleSettings.LoadMethod.AssetBundlesThenResources && loadedAsset == null)
+            if (settings.loadMethod == AssetBundleSettings.LoadMethod.AssetBundlesThenResources && (loadedAsset == null || loadedAsset.Length == 0))
             {
                 UnityEngine.Object[] assetsList = Resources.LoadAll(resourcesPath, typeof(T));
                 loadedAsset = assetsList.Cast<T>().ToArray();
@@ -1360,13 +1360,13 @@ namespace LANNOLIX.AssetBundleSystem
             {
                 //Especially when using merged assets in asset bundles, nested assets might be stored in resources.
                 assetRequest.typeAssetArray = Resources.LoadAll<T>(assetRequest.resourcesPath + assetNameLower).ToList();
-                if (assetRequest.typeAssetArray == null)
+                if (assetRequest.typeAssetArray == null || assetRequest.typeAssetArray.Count == 0)
                 {
                     assetRequest.typeAssetArray = Resources.LoadAll<T>(assetRequest.resourcesPath + assetRequest.assetName).ToList();
                 }
             }
 
-            if (loadedBundles.ContainsKey(assetRequest.bundleName) && loadedBundles[assetRequest.bundleName].GetAssetBundle() != null && settings.loadMethod != AssetBundleSettings.LoadMethod.ResourcesOnly && assetRequest.typeAssetArray == null)
+            if (loadedBundles.ContainsKey(assetRequest.bundleName) && loadedBundles[assetRequest.bundleName].GetAssetBundle() != null && settings.loadMethod != AssetBundleSettings.LoadMethod.ResourcesOnly && (assetRequest.typeAssetArray == null || assetRequest.typeAssetArray.Count == 0))
             {
                 AssetBundleObject bundle = loadedBundles[assetRequest.bundleName];
                 AssetBundleRequest abr = bundle.GetAssetBundle().LoadAssetWithSubAssetsAsync<T>(assetNameLower);
@@ -1374,12 +1374,12 @@ namespace LANNOLIX.AssetBundleSystem
                 assetRequest.typeAssetArray = new List<T>(abr.allAssets.OfType<T>());
             }
 
-            if (settings.loadMethod == AssetBundleSettings.LoadMethod.AssetBundlesThenResources && assetRequest.typeAssetArray == null)
+            if (settings.loadMethod == AssetBundleSettings.LoadMethod.AssetBundlesThenResources && (assetRequest.typeAssetArray == null || assetRequest.typeAssetArray.Count == 0))
             {
                 assetRequest.typeAssetArray = Resources.LoadAll<T>(assetRequest.resourcesPath + assetNameLower).ToList();
             }
 
-            if (assetRequest.typeAssetArray == null)
+            if (assetRequest.typeAssetArray == null || assetRequest.typeAssetArray.Count == 0)
             {
                 assetRequest.error = 1;
                 if (settings.logLevel == AssetBundleLogLevel.Verbose)

@@ -159,14 +159,15 @@ namespace LANNOLIX.AssetBundleSystem
             else
             {
                 var bundleInfo = availableBundles[bundleName];
-                await DownloadOrLoadFromCacheBundleAsync(bundleInfo, loadParams.workerProvider, priority: priority);
+                await DownloadOrLoadFromCacheBundleAsync(bundleInfo, loadParams.workerProvider, priority: priority, timeoutInSeconds: loadParams.timeoutInSeconds);
             }
         }
 
         private async Task DownloadOrLoadFromCacheBundleAsync(
             AssetBundleObject bundleInfo,
             IRestWorkerProvider<AssetBundle> workerProvider,
-            int priority = 0)
+            int priority = 0,
+            int timeoutInSeconds = 0)
         {
             if (workerProvider == null)
             {
@@ -193,6 +194,7 @@ namespace LANNOLIX.AssetBundleSystem
             var worker = workerProvider.CreateRestWorker(priority: priority);
 
             var assetBundleWorker = worker as IRestWorker;
+            assetBundleWorker.Timeout = timeoutInSeconds;
 
             var enumerator = assetBundleRestHandler.QueueWorker(assetBundleWorker);
 

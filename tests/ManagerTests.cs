@@ -208,6 +208,29 @@ namespace Tests
         }
 
         [Fact]
+        public void MultiAssetLoads_CountAnEmptyResultAsNotFound_AndMoveOnToTheNextSource()
+        {
+            Directory.CreateDirectory(ResourcesPath);
+            File.WriteAllText(Path.Combine(ResourcesPath, "extra.txt"), "resources extra");
+            Start();
+            Load("level.bundle", "k");
+            AssetBundleManager.AssetRequest<TextAsset> typed = new AssetBundleManager.AssetRequest<TextAsset> { bundleName = "level.bundle", assetName = "notes" };
+            AssetBundleManager.AssetRequest<TextAsset> missing = new AssetBundleManager.AssetRequest<TextAsset> { bundleName = "level.bundle", assetName = "missing" };
+
+            settings.loadMethod = AssetBundleSettings.LoadMethod.ResourcesThenAssetBundles;
+            Assert.Equal("notes", Assert.Single(manager.LoadSubAssetsFromAssetBundle<TextAsset>("level.bundle", "notes")).text);
+            manager.StartCoroutine(manager.LoadAssetTypeFromAssetBundleAsync(typed));
+            Assert.Equal("notes", Assert.Single(typed.typeAssetArray).text);
+
+            settings.loadMethod = AssetBundleSettings.LoadMethod.AssetBundlesThenResources;
+            Assert.Equal("resources extra", Assert.Single(manager.LoadSubAssetsFromAssetBundle<TextAsset>("level.bundle", "extra")).text);
+
+            settings.loadMethod = AssetBundleSettings.LoadMethod.AssetBundlesOnly;
+            manager.StartCoroutine(manager.LoadAssetTypeFromAssetBundleAsync(missing));
+            Assert.Equal(1, missing.error);
+        }
+
+        [Fact]
         public void CoroutineForms_LoadTheBundle_AndGiveItsAssets()
         {
             Start();

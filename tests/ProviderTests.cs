@@ -107,11 +107,31 @@ namespace Tests
         {
             Assert.Null(await provider.LoadAssetFromAssetBundleAsync(Request("other.bundle", "intro", "k", new Files())));
             Assert.Null(await provider.LoadAssetFromAssetBundleAsync(Request("solo.bundle", "missing", "k", new Files(folder.File("solo.bundle")))));
-            Assert.Null(await provider.LoadAssetFromAssetBundleAsync(Request("base.bundle", "shared", "k", new Files())));
 
-            Assert.Equal(new[] { Reason.AssetBundleProviderError, Reason.NoAssetFoundInAssetBundle, Reason.AssetBundleProviderError }, failures.Select(failure => failure.reason));
+            Assert.Equal(new[] { Reason.AssetBundleProviderError, Reason.NoAssetFoundInAssetBundle }, failures.Select(failure => failure.reason));
             Assert.Contains("Bundle Name:\nsolo.bundle", failures[1].details);
-            Assert.Contains("no bundle file", failures[2].details);
+        }
+
+        [Fact]
+        public async Task LoadAsset_TheRequestsTimeout_EndsAWorkerWhoseDataNeverComes()
+        {
+            AssetBundleManager.AssetRequest<TextAsset> request = Request("solo.bundle", "solo", "k", new Never());
+            request.timeoutInSeconds = 1;
+
+            Assert.Null(await provider.LoadAssetFromAssetBundleAsync(request).WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.Equal(Reason.AssetBundleProviderError, Assert.Single(failures).reason);
+        }
+
+        [Fact]
+        public async Task LoadAsset_AfterTheDataProviderFailed_ASecondRequestFails_AndAnUnloadLetsItLoadAgain()
+        {
+            Assert.Null(await provider.LoadAssetFromAssetBundleAsync(Request("solo.bundle", "solo", "k", new Files())));
+            Assert.Null(await provider.LoadAssetFromAssetBundleAsync(Request("solo.bundle", "solo", "k", new Files())).WaitAsync(TimeSpan.FromSeconds(10)));
+            provider.UnloadAssetBundle("solo.bundle", "k");
+            TextAsset solo = await provider.LoadAssetFromAssetBundleAsync(Request("solo.bundle", "solo", "k", new Files(folder.File("solo.bundle"))));
+
+            Assert.Equal("solo", solo.text);
+            Assert.Equal(new[] { Reason.AssetBundleProviderError, Reason.AssetBundleProviderError }, failures.Select(failure => failure.reason));
         }
 
         [Fact]

@@ -37,8 +37,15 @@ namespace LANNOLIX.NetworkSystem
             }
         }
 
+        /// <summary>
+        /// Gives null for a worker that ended unsuccessful, without waiting for its data provider.
+        /// </summary>
         public Task<T> GetResultAsync(CancellationToken cancellationToken)
         {
+            if (IsFinished && !WasSuccessful())
+            {
+                return Task.FromResult(default(T));
+            }
             return result.WaitAsync(cancellationToken);
         }
     }
