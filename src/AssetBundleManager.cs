@@ -183,7 +183,7 @@ namespace LANNOLIX.AssetBundleSystem
         }
 
         /// <summary>
-        /// Loads all the local asset bundles from the manifest.
+        /// Loads the asset bundles that settings.localBundles names from the manifest.
         /// </summary>
         IEnumerator CacheLocalAssets()
         {
@@ -191,7 +191,7 @@ namespace LANNOLIX.AssetBundleSystem
             {
                 foreach (string key in availableBundles.Keys)
                 {
-                    if (!IsAssetBundleDownloaded(key, false))
+                    if (key == info.bundleID && !IsAssetBundleDownloaded(key, false))
                     {
                         // Download
                         yield return CacheAssetBundle(key);
@@ -241,6 +241,7 @@ namespace LANNOLIX.AssetBundleSystem
         void ParseRemoteAssetManifest(RestWorkerBase worker)
         {
             AssetBundleRestWorker assetBundleRestWorker = (AssetBundleRestWorker)worker;
+            AssetBundle ab = null;
             try
             {
                 if(!assetBundleRestWorker.WasSuccessful())
@@ -249,7 +250,7 @@ namespace LANNOLIX.AssetBundleSystem
                     return;
                 }
 
-                AssetBundle ab = assetBundleRestWorker.GetAssetBundle();
+                ab = assetBundleRestWorker.GetAssetBundle();
 
                 //retrieve all the asset names
                 string[] items = ab.GetAllAssetNames();
@@ -287,6 +288,11 @@ namespace LANNOLIX.AssetBundleSystem
             }
             catch (Exception)
             {
+                hasRemoteManifestError = true;
+                if (ab != null)
+                {
+                    ab.Unload(true);
+                }
             }
         }
 
@@ -411,10 +417,9 @@ namespace LANNOLIX.AssetBundleSystem
             string bundleLower = bundleName;
             ToLower(ref bundleLower);
 
-            if (IsAssetBundleLoaded(bundleLower))
+            AssetBundleObject assetBundleInfo;
+            if (IsAssetBundleLoaded(bundleLower) && loadedBundles.TryGetValue(bundleLower, out assetBundleInfo))
             {
-                AssetBundleObject assetBundleInfo = loadedBundles[bundleLower];
-
                 assetBundleInfo.AddUnloadListener(onAssetBundleUnloaded);
 
                 return assetBundleInfo.GetAssetBundle();
@@ -604,8 +609,8 @@ namespace LANNOLIX.AssetBundleSystem
         {
             string list = "";
             list += "URL: " + GetLocalUrlInfo();
-            list += "\nCreation date: " + localManifest.creationDate;
-            list += "  app version: " + localManifest.appVersion;
+            list += "\nCreation date: " + localManifest?.creationDate;
+            list += "  app version: " + localManifest?.appVersion;
             return list;
         }
 
@@ -719,6 +724,7 @@ namespace LANNOLIX.AssetBundleSystem
                 {
                     if (pendingDependencies.Contains(dependency))
                     {
+                        while (loadedBundles.ContainsKey(dependency) && loadedBundles[dependency].isLoading) { yield return null; }
                         loadedDependencies++;
                     }
                     else
@@ -785,7 +791,7 @@ namespace LANNOLIX.AssetBundleSystem
 
         bool AreDependenciesLoaded(string[] deps)
         {
-            return deps.All(bundleName => loadedBundles.ContainsKey(bundleName));
+            return deps.All(bundleName => loadedBundles.ContainsKey(bundleName) && !loadedBundles[bundleName].isLoading);
         }
 
         #endregion

@@ -123,12 +123,13 @@ namespace LANNOLIX.AssetBundleSystem
             // be visited.
             for (int unloadListenerIndex = _onUnloadListeners.Count - 1; unloadListenerIndex >= 0; --unloadListenerIndex)
             {
-                if (_onUnloadListeners[unloadListenerIndex] != null)
+                IParamCommand<string> onUnloadListener = _onUnloadListeners[unloadListenerIndex];
+                if (onUnloadListener != null)
                 {
-                    _onUnloadListeners[unloadListenerIndex].Execute(bundleName);
-                    // Removes the first matching entry from the end, which is the one just
-                    // executed because duplicates are never added.
-                    RemoveUnloadListener(_onUnloadListeners[unloadListenerIndex]);
+                    onUnloadListener.Execute(bundleName);
+                    // Removes the listener just executed, unless it already removed itself;
+                    // duplicates are never added.
+                    RemoveUnloadListener(onUnloadListener);
                 }
                 else
                 {

@@ -109,14 +109,17 @@ namespace LANNOLIX.AssetBundleSystem
             //Before we load this bundle, we should check for dependencies and load those first.
             var dependentBundleNames = availableBundles[bundleName].bundleDependencies;
 
-            // Counts a dependency as present as soon as it is in loadedBundles, even if it is
-            // still loading.
+            // A dependency that is still loading does not count as present.
             if (dependentBundleNames.Length > 0 && !AreDependenciesLoaded(dependentBundleNames, loadedBundles))
             {
                 foreach (var dependentBundleName in dependentBundleNames)
                 {
-                    // A dependency that is already pending is skipped, not awaited. The parent can
-                    // then go on before that dependency finishes.
+                    // A dependency whose download is under way is awaited. One that is already
+                    // pending is not loaded again.
+                    while (loadedBundles.ContainsKey(dependentBundleName) && loadedBundles[dependentBundleName].isLoading)
+                    {
+                        await Task.Delay(1);
+                    }
                     if (!pendingDependencies.Contains(dependentBundleName))
                     {
                         pendingDependencies.Add(dependentBundleName);
@@ -191,39 +194,49 @@ namespace LANNOLIX.AssetBundleSystem
             var tokenSource = new System.Threading.CancellationTokenSource();
             loadingTokens.Add(bundleInfo.bundleName, tokenSource);
 
-            var worker = workerProvider.CreateRestWorker(priority: priority);
-
-            var assetBundleWorker = worker as IRestWorker;
-            assetBundleWorker.Timeout = timeoutInSeconds;
-
-            var enumerator = assetBundleRestHandler.QueueWorker(assetBundleWorker);
-
-
-            // Steps the queued worker's enumerator. A cancel stops the stepping; it does not abort
-            // the queued request itself.
-            while (enumerator.MoveNext())
+            try
             {
-                if (tokenSource.Token.IsCancellationRequested)
+                var worker = workerProvider.CreateRestWorker(priority: priority);
+
+                var assetBundleWorker = worker as IRestWorker;
+                assetBundleWorker.Timeout = timeoutInSeconds;
+
+                var enumerator = assetBundleRestHandler.QueueWorker(assetBundleWorker);
+
+
+                // Steps the queued worker's enumerator. A cancel stops the stepping; it does not abort
+                // the queued request itself.
+                while (enumerator.MoveNext())
                 {
-                    break;
+                    if (tokenSource.Token.IsCancellationRequested)
+                    {
+                        break;
+                    }
+                    // Throws TaskCanceledException if the token is cancelled during the delay. In that
+                    // case isLoading and the token entry are not reset here; the canceller cleans them
+                    // up.
+                    await Task.Delay(1, tokenSource.Token);
                 }
-                // Throws TaskCanceledException if the token is cancelled during the delay. In that
-                // case isLoading and the token entry are not reset here; the canceller cleans them
-                // up.
-                await Task.Delay(1, tokenSource.Token);
-            }
 
-            if (!tokenSource.Token.IsCancellationRequested)
+                if (!tokenSource.Token.IsCancellationRequested)
+                {
+                    // A cancelled load never sets a bundle, so the object keeps any previous bundle or
+                    // null.
+                    var ab = await worker.GetResultAsync(tokenSource.Token);
+                    bundleInfo.SetAssetBundle(ab);
+                }
+            }
+            finally
             {
-                // A cancelled load never sets a bundle, so the object keeps any previous bundle or
-                // null.
-                var ab = await worker.GetResultAsync(tokenSource.Token);
-                bundleInfo.SetAssetBundle(ab);
+                // A load that failed with an exception ends here too. A cancelled load was
+                // already cleaned up by its canceller.
+                if (!tokenSource.Token.IsCancellationRequested)
+                {
+                    bundleInfo.isLoading = false;
+
+                    loadingTokens.Remove(bundleInfo.bundleName);
+                }
             }
-
-            bundleInfo.isLoading = false;
-
-            loadingTokens.Remove(bundleInfo.bundleName);
         }
 
         /// <summary>
@@ -298,8 +311,7 @@ namespace LANNOLIX.AssetBundleSystem
         }
 
         /// <summary>
-        /// Returns true for an empty list. Presence in the dictionary is enough, even while a
-        /// bundle is still loading.
+        /// Returns true for an empty list. A bundle still loading is not loaded yet.
         /// </summary>
         private static bool AreDependenciesLoaded(
             IEnumerable<string> dependencies,
@@ -307,7 +319,7 @@ namespace LANNOLIX.AssetBundleSystem
         {
             foreach (var dependentBundleName in dependencies)
             {
-                if (!bundles.ContainsKey(dependentBundleName))
+                if (!bundles.ContainsKey(dependentBundleName) || bundles[dependentBundleName].isLoading)
                 {
                     return false;
                 }

@@ -113,6 +113,7 @@ namespace Tests
             Assert.True(manager.DoesAssetBundleExist("solo.bundle"));
             Assert.Equal(settings.overrideManifestUrl, manager.GetWebUrlInfo());
             Assert.True(manager.HasLocalManifestError());
+            Assert.StartsWith("URL: ", manager.GetLocalManifestDetails());
             Assert.False(manager.HasRemoteManifestError());
 
             UnityEngine.Object.DestroyImmediate(manager);
@@ -120,6 +121,11 @@ namespace Tests
             Start("missing.bundle");
             Assert.True(manager.HasRemoteManifestError());
             Assert.False(manager.DoesAssetBundleExist("solo.bundle"));
+
+            UnityEngine.Object.DestroyImmediate(manager);
+            WriteManifest(folder.File("corrupt.bundle"), "manifest_en", Entry("solo.bundle", "not a hash"));
+            Start("corrupt.bundle");
+            Assert.True(manager.HasRemoteManifestError());
         }
 
         [Fact]
@@ -150,6 +156,20 @@ namespace Tests
 
             Load("level.bundle", "k");
             Assert.True(manager.IsAssetBundleLoaded("base.bundle"));
+        }
+
+        [Fact]
+        public void LoadAssetBundle_WaitsForADependencyThatAnotherLoadHasUnderWay()
+        {
+            Start(workers: 1);
+            List<bool> baseLoaded = new List<bool>();
+            WorkerProgress record = p => baseLoaded.Add(manager.IsAssetBundleLoaded("base.bundle"));
+            AssetBundleManager.LoadParams urgent = Params("level.bundle", "b", record);
+            urgent.priority = 5;
+            manager.StartCoroutine(Both(Both(manager.LoadAssetBundle(Params("solo.bundle", "a")), manager.LoadAssetBundle(Params("level.bundle", "a", record))), manager.LoadAssetBundle(urgent)));
+
+            Assert.NotEmpty(baseLoaded);
+            Assert.DoesNotContain(false, baseLoaded);
         }
 
         [Fact]
@@ -192,6 +212,7 @@ namespace Tests
             Load("level.bundle", "k");
 
             Assert.Equal(new[] { intro, notes, extra }, new[] { "intro", "notes", "extra" }.Select(asset => manager.LoadAssetFromAssetBundle<TextAsset>("level.bundle", asset)?.text));
+            Assert.Null(manager.GetLoadedAssetBundle("solo.bundle"));
         }
 
         [Fact]
@@ -210,8 +231,6 @@ namespace Tests
         [Fact]
         public void MultiAssetLoads_CountAnEmptyResultAsNotFound_AndMoveOnToTheNextSource()
         {
-            Directory.CreateDirectory(ResourcesPath);
-            File.WriteAllText(Path.Combine(ResourcesPath, "extra.txt"), "resources extra");
             Start();
             Load("level.bundle", "k");
             AssetBundleManager.AssetRequest<TextAsset> typed = new AssetBundleManager.AssetRequest<TextAsset> { bundleName = "level.bundle", assetName = "notes" };
@@ -221,7 +240,10 @@ namespace Tests
             Assert.Equal("notes", Assert.Single(manager.LoadSubAssetsFromAssetBundle<TextAsset>("level.bundle", "notes")).text);
             manager.StartCoroutine(manager.LoadAssetTypeFromAssetBundleAsync(typed));
             Assert.Equal("notes", Assert.Single(typed.typeAssetArray).text);
+            Assert.Equal(2, manager.LoadAssetsOfTypeFromAssetBundle<TextAsset>("level.bundle").Length);
 
+            Directory.CreateDirectory(ResourcesPath);
+            File.WriteAllText(Path.Combine(ResourcesPath, "extra.txt"), "resources extra");
             settings.loadMethod = AssetBundleSettings.LoadMethod.AssetBundlesThenResources;
             Assert.Equal("resources extra", Assert.Single(manager.LoadSubAssetsFromAssetBundle<TextAsset>("level.bundle", "extra")).text);
 

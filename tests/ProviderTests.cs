@@ -19,6 +19,7 @@ namespace Tests
     {
         readonly BundleFolder folder = new BundleFolder();
         readonly AssetBundleProvider provider;
+        readonly Dictionary<string, AssetBundleObject> available;
         readonly List<(Reason reason, string details)> failures = new List<(Reason, string)>();
 
         public ProviderTests()
@@ -26,7 +27,7 @@ namespace Tests
             Write(folder.File("base.bundle"), ("shared.txt", "shared"));
             Write(folder.File("level.bundle"), ("intro.txt", "intro"));
             Write(folder.File("solo.bundle"), ("solo.txt", "solo"));
-            Dictionary<string, AssetBundleObject> available = new[] { Entry("base.bundle", HashA), Entry("level.bundle", HashA, "base.bundle"), Entry("solo.bundle", HashB) }
+            available = new[] { Entry("base.bundle", HashA), Entry("level.bundle", HashA, "base.bundle"), Entry("solo.bundle", HashB) }
                 .ToDictionary(entry => entry.assetName, entry => new AssetBundleObject(folder.Url, entry));
             provider = new AssetBundleProvider(available, new LowerCase(), new RestHandler(2), null);
         }
@@ -46,12 +47,13 @@ namespace Tests
 
         /// <summary>
         /// Gives the bundle files, read in the background, in the order the workers ask for data;
-        /// past them, fails.
+        /// past them, throws.
         /// </summary>
         class Files : IDataProvider<AssetBundle>
         {
             readonly Queue<string> files;
             public int calls;
+            public Action onCall;
 
             public Files(params string[] files)
             {
@@ -61,8 +63,9 @@ namespace Tests
             public Task<AssetBundle> GetDataAsync(CancellationToken cancellationToken)
             {
                 calls++;
-                string file = files.Count == 0 ? null : files.Dequeue();
-                return file == null ? Task.FromException<AssetBundle>(new IOException("no bundle file")) : Task.Run(() => AssetBundle.LoadFromFile(file));
+                onCall?.Invoke();
+                string file = files.Count == 0 ? throw new IOException("no bundle file") : files.Dequeue();
+                return Task.Run(() => AssetBundle.LoadFromFile(file));
             }
         }
 
@@ -138,12 +141,15 @@ namespace Tests
         public async Task LoadAsset_TwoRequestsAtOnce_ShareOneDownload()
         {
             Files files = new Files(folder.File("base.bundle"), folder.File("level.bundle"));
+            List<bool> baseLoaded = new List<bool>();
+            files.onCall = () => baseLoaded.Add(provider.IsAssetBundleLoaded("base.bundle"));
             TextAsset[] assets = await Task.WhenAll(
                 provider.LoadAssetFromAssetBundleAsync(Request("level.bundle", "intro", "a", files)),
                 provider.LoadAssetFromAssetBundleAsync(Request("level.bundle", "intro", "b", files)));
 
             Assert.Equal(new[] { "intro", "intro" }, assets.Select(asset => asset.text));
             Assert.Equal(2, files.calls);
+            Assert.Equal(new[] { false, true }, baseLoaded);
         }
 
         [Fact]
@@ -153,7 +159,13 @@ namespace Tests
             await provider.LoadAssetFromAssetBundleAsync(Request("solo.bundle", "solo", "a", files));
             await provider.LoadAssetFromAssetBundleAsync(Request("solo.bundle", "solo", "b", files));
             List<string> unloaded = new List<string>();
-            provider.GetLoadedAssetBundle("solo.bundle", ParamCommand.Obtain<List<string>, string>(unloaded, (list, name) => list.Add(name)));
+            IParamCommand<string> listener = null;
+            listener = ParamCommand.Obtain<List<string>, string>(unloaded, (list, name) =>
+            {
+                list.Add(name);
+                available[name].RemoveUnloadListener(listener);
+            });
+            provider.GetLoadedAssetBundle("solo.bundle", listener);
 
             provider.UnloadAssetBundle("SOLO.bundle", "a");
             Assert.True(provider.IsAssetBundleLoaded("solo.bundle"));
