@@ -46,7 +46,7 @@ namespace LANNOLIX.AssetBundleSystem
 
         public Action<RestWorkerBase> onMonitorFullCallback;
 
-        private bool checkETC;
+        private bool compressionSupportChecked;
         private bool supportsASTC;
 
         
@@ -140,7 +140,7 @@ namespace LANNOLIX.AssetBundleSystem
         /// </summary>
         IEnumerator LoadLocalManifest()
         {
-            // Create a dummy AssetBundleInfo object to track this manifest file loading. Fill it with sensible defaults.
+            // Create a dummy AssetBundleObject to track this manifest file loading. Fill it with sensible defaults.
             AssetBundleObject info = new AssetBundleObject();
             info.bundleHash = new Hash128();
             info.bundleName = "manifest.bundle";
@@ -210,7 +210,7 @@ namespace LANNOLIX.AssetBundleSystem
         /// </summary>
         IEnumerator LoadRemoteManifest()
         {
-            // Create a dummy AssetBundleInfo object to track the manifest file loading. Fill it with sensible defaults.
+            // Create a dummy AssetBundleObject to track the manifest file loading. Fill it with sensible defaults.
             AssetBundleObject info = new AssetBundleObject();
             info.bundleHash = new Hash128();
 
@@ -306,11 +306,11 @@ namespace LANNOLIX.AssetBundleSystem
         ///</summary>
         private bool CheckCompressionSupport()
         {
-            if (!checkETC)
+            if (!compressionSupportChecked)
             {
                 TextureFormat textureFormat = TextureFormat.ASTC_RGB_6x6;
                 supportsASTC = SystemInfo.SupportsTextureFormat(textureFormat);
-                checkETC = true;
+                compressionSupportChecked = true;
             }
 
             return supportsASTC;
@@ -860,14 +860,14 @@ namespace LANNOLIX.AssetBundleSystem
                 yield return asyncBundleRequest;
 
                 //Take note that we have loaded this AssetBundle
-                AssetBundleObject thisOne = availableBundles[loadParams.bundleName];
-                thisOne.isLoading = false;
+                AssetBundleObject bundleInfo = availableBundles[loadParams.bundleName];
+                bundleInfo.isLoading = false;
 
                 //Save the returned bundle, if it exists
                 if (asyncBundleRequest.assetBundle)
                 {
-                    thisOne.SetAssetBundle(asyncBundleRequest.assetBundle);
-                    loadedBundles[bundleName] = thisOne;
+                    bundleInfo.SetAssetBundle(asyncBundleRequest.assetBundle);
+                    loadedBundles[bundleName] = bundleInfo;
                 }
             }
         }
@@ -1114,13 +1114,13 @@ namespace LANNOLIX.AssetBundleSystem
         public T LoadAssetFromAssetBundle<T>(string bundleName, string assetName, string resourcesPath = "") where T : UnityEngine.Object
         {
             int error = 0;
-            T rv = LoadAssetFromAssetBundle<T>(bundleName, assetName, out error, resourcesPath);
+            T loadedAsset = LoadAssetFromAssetBundle<T>(bundleName, assetName, out error, resourcesPath);
             if(error != 0)
             {
                 return default(T);
             }
 
-            return rv;
+            return loadedAsset;
         }
 
         /// <summary>

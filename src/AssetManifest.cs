@@ -91,28 +91,28 @@ namespace LANNOLIX.AssetBundleSystem
         /// </summary>
         public string ExportToConfig()
         {
-            var aConfig = new AssetConfig();
-            aConfig.id = "assetmanifest_" + appVersion;
-            aConfig.type = "configdoc";
+            var assetConfig = new AssetConfig();
+            assetConfig.id = "assetmanifest_" + appVersion;
+            assetConfig.type = "configdoc";
             
             var currentReleaseGroup = new AssetReleaseGroup(appVersion, assetList[0]);
             
-            aConfig.values.Add(currentReleaseGroup);
+            assetConfig.values.Add(currentReleaseGroup);
 
-            foreach (var a in assetList)
+            foreach (var asset in assetList)
             {
                 // Only neighbouring entries are compared. The dates A, B, A give three groups.
-                if(a.releaseDate != currentReleaseGroup.currentDate)
+                if(asset.releaseDate != currentReleaseGroup.currentDate)
                 {
-                    currentReleaseGroup = new AssetReleaseGroup(appVersion, a);
+                    currentReleaseGroup = new AssetReleaseGroup(appVersion, asset);
 
-                    aConfig.values.Add(currentReleaseGroup);
+                    assetConfig.values.Add(currentReleaseGroup);
                 }
 
-                currentReleaseGroup.content.assets.Add(new ConfigAsset(a.assetName, a.hash, a.dependencies));
+                currentReleaseGroup.content.assets.Add(new ConfigAsset(asset.assetName, asset.hash, asset.dependencies));
             }
 
-            return JsonUtility.ToJson(aConfig);
+            return JsonUtility.ToJson(assetConfig);
         }
     }
 
