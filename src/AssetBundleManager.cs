@@ -719,13 +719,11 @@ namespace LANNOLIX.AssetBundleSystem
             // If we're already loaded, we don't need to load them again.
             if (availableBundles[bundleName].bundleDependencies.Length > 0 && !AreDependenciesLoaded(availableBundles[bundleName].bundleDependencies))
             {
-                int loadedDependencies = 0;
                 foreach (string dependency in availableBundles[bundleName].bundleDependencies)
                 {
                     if (pendingDependencies.Contains(dependency))
                     {
                         while (loadedBundles.ContainsKey(dependency) && loadedBundles[dependency].isLoading) { yield return null; }
-                        loadedDependencies++;
                     }
                     else
                     {
@@ -740,7 +738,6 @@ namespace LANNOLIX.AssetBundleSystem
 
                         yield return dependentLoad;
                         pendingDependencies.Remove(dependency);
-                        loadedDependencies++;
                     }
                 }
             }
@@ -818,8 +815,7 @@ namespace LANNOLIX.AssetBundleSystem
             string finalStreamingAssetsPath = streamingAssetsPath + "/StandaloneOSXUniversal";
             string fileLocationPath = finalStreamingAssetsPath + "/" + bundleName;
 
-            bool fileExists = File.Exists(fileLocationPath);
-            return fileExists;
+            return File.Exists(fileLocationPath);
         }
 
         IEnumerator LoadStreamingAssetBundle(LoadParams loadParams, string locationOverride = "")
@@ -1113,8 +1109,7 @@ namespace LANNOLIX.AssetBundleSystem
         ///</summary>
         public T LoadAssetFromAssetBundle<T>(string bundleName, string assetName, string resourcesPath = "") where T : UnityEngine.Object
         {
-            int error = 0;
-            T loadedAsset = LoadAssetFromAssetBundle<T>(bundleName, assetName, out error, resourcesPath);
+            T loadedAsset = LoadAssetFromAssetBundle<T>(bundleName, assetName, out int error, resourcesPath);
             if(error != 0)
             {
                 return default(T);
@@ -1236,7 +1231,7 @@ namespace LANNOLIX.AssetBundleSystem
                 loadedAsset = loadedBundles[bundleName].GetAssetBundle().LoadAsset<T>(assetNameLower);
             }
 
-            if (loadedAsset == null && settings.loadMethod == AssetBundleSettings.LoadMethod.AssetBundlesThenResources && loadedAsset == null)
+            if (loadedAsset == null && settings.loadMethod == AssetBundleSettings.LoadMethod.AssetBundlesThenResources)
             {
                 loadedAsset = (T)Resources.Load(resourcesPath + assetNameLower);
             }
@@ -1287,8 +1282,7 @@ namespace LANNOLIX.AssetBundleSystem
             yield return LoadAssetBundle(bundleParams);
 
             //Load the asset
-            T loadedAsset = null;
-            loadedAsset = (T) LoadAssetFromAssetBundle<T>(bundleName, assetName, resourcesPath);
+            T loadedAsset = LoadAssetFromAssetBundle<T>(bundleName, assetName, resourcesPath);
 
             handler(loadedAsset);
         }
@@ -1315,8 +1309,7 @@ namespace LANNOLIX.AssetBundleSystem
             yield return LoadAssetBundle(bundleParams);
 
             //Load the sub assets
-            T[] loadedAsset = null;
-            loadedAsset = LoadSubAssetsFromAssetBundle<T>(bundleName, assetName, resourcesPath);
+            T[] loadedAsset = LoadSubAssetsFromAssetBundle<T>(bundleName, assetName, resourcesPath);
 
             handler(loadedAsset);
         }
@@ -1342,8 +1335,7 @@ namespace LANNOLIX.AssetBundleSystem
             yield return LoadAssetBundle(bundleParams);
 
             //Load the assets of the type
-            T[] loadedAsset = null;
-            loadedAsset = LoadAssetsOfTypeFromAssetBundle<T>(bundleName, resourcesPath);
+            T[] loadedAsset = LoadAssetsOfTypeFromAssetBundle<T>(bundleName, resourcesPath);
 
             handler(loadedAsset);
         }

@@ -169,7 +169,7 @@ namespace LANNOLIX.AssetBundleSystem
             details += "Bundle Name:\n" + bundleName + "\n";
             details += "Bundle Path:\n" + bundlePath + "\n";
             // Size is shown in mebibytes, for example 5242880 bytes prints as 5.
-            details += "Bundle Size:" + ((float)bundleSize / (1024f * 1024f)) + "\n";
+            details += "Bundle Size:" + (bundleSize / (1024f * 1024f)) + "\n";
             details += "Bundle CRC:" + bundleCRC + "\n";
             details += "Bundle isLoading:" + isLoading + "\n";
             details += "Bundle keepAlive:" + keepAlive + "\n";

@@ -78,7 +78,7 @@ namespace LANNOLIX.AssetBundleSystem
             details += "-------------------------------------\n";
             foreach (var asset in assetList)
             {
-                details += "FileName:" + asset.s3Folder + asset.assetName + "{crc:" + asset.crc + "}{" + "hash:" + asset.hash + "}{" + "size:" + (float)asset.size / (1024f * 1024f) + " mb}\n";
+                details += "FileName:" + asset.s3Folder + asset.assetName + "{crc:" + asset.crc + "}{" + "hash:" + asset.hash + "}{" + "size:" + asset.size / (1024f * 1024f) + " mb}\n";
             }
             details += "-------------------------------------\n";
             return details;
